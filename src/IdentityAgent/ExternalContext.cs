@@ -1,0 +1,1 @@
+namespace ZaldaDor.Bridge.IdentityAgent;
