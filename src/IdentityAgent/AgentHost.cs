@@ -59,7 +59,7 @@ public sealed class AgentHost {
     b.WebHost.UseUrls($"http://{opt.Bind}:{opt.Port}");
     var app = b.Build();
 
-    app.MapGet("/api/agentinfo", () => Results.Ok(new { identity = _client.Name }));
+    app.MapGet("/api/agentinfo", () => Results.Ok(new { name = _client.Name }));
     app.MapPost("/api/control", HandleControlAsync);
 
     Console.WriteLine($"[agenthost] {_client.Name} listening on http://{opt.Bind}:{opt.Port}");
@@ -136,7 +136,7 @@ public sealed class AgentHost {
 
   // Decrypted payloads may come wrapped in {"BODY":"..."}. Unwrap to the inner string
   // so downstream JSON sees the real payload.
-  static string Unwrap(string envelope) {
+  internal static string Unwrap(string envelope) {
     try {
       using var d = JsonDocument.Parse(envelope);
       if (d.RootElement.TryGetProperty("BODY", out var b)) return b.GetString()!;
