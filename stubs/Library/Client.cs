@@ -74,7 +74,7 @@ public sealed class Client
                 ? JsonSerializer.Serialize(new Dictionary<string, object> { ["SourceId"] = header.SourceId, ["Kgt"] = header.Kgt, ["BODY"] = text })
                 : text);
         }
-        catch (Exception ex) when (ex is CryptographicException or FormatException or ArgumentException)
+        catch (Exception ex) when (ex is CryptographicException or FormatException or ArgumentException or OverflowException)
         {
             return Task.FromResult("Error: decrypt failed");
         }
