@@ -40,8 +40,7 @@ public class LlmForwarderTests
         ctx.Response.Body = new MemoryStream();
         await result.ExecuteAsync(ctx);
         var lines = Encoding.UTF8.GetString(((MemoryStream)ctx.Response.Body).ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        var aliceAsk = await Alice.FetchAskAsync(Bridge.Name, Client.CurrentKgt());
-        return [.. await Task.WhenAll(lines.Select(l => Alice.DecryptMessageUsingSharedKeyAsync(l, aliceAsk, false)))];
+        return [.. await Task.WhenAll(lines.Select(l => Alice.DecryptMessageUsingSharedKeyAsync(l, ask, false)))];
     }
 
     static async Task RememberAsync(DetimmClient detimm, string text, string probe)
