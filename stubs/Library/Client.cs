@@ -19,7 +19,7 @@ public sealed record EnvelopeHeader(string SourceId, long Kgt);
 public sealed class Client
 {
     /// <summary>Used when ZALDADOR_ASK_SECRET is unset. For development on one machine only.</summary>
-    public const string DevelopmentSecret = "zaldador-development-ask-secret";
+    private const string DevelopmentSecret = "zaldador-development-ask-secret";
 
     private readonly byte[] _secret;
     private readonly ConcurrentDictionary<string, long> _kgtOfKey = new();
@@ -34,7 +34,7 @@ public sealed class Client
     public string Name { get; }
 
     /// <summary>Minutes since the Unix epoch, floored to a multiple of 15.</summary>
-    public static long CurrentKgt()
+    private static long CurrentKgt()
     {
         var minutes = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60;
         return minutes - minutes % 15;
