@@ -39,6 +39,23 @@ public class SessionManagerTests
     }
 
     [Fact]
+    public async Task EngineOwnedSessionsResumeByTheNativeIdWithoutReplay()
+    {
+        var engine = new ProcessAgentConnector(new ProcessRecipe
+        {
+            Name = "engine",
+            Ownership = SessionOwnership.Engine,
+            Build = req => ("/bin/sh", ["-c", "echo \"$1 $2\"", "sh", req.SessionId, req.PriorTranscript.Count.ToString()]),
+            ParseReply = stdout => stdout.TrimEnd(),
+            ParseSessionId = _ => "native-7",
+        });
+        var mgr = new SessionManager([engine], []);
+        var sid = mgr.CreateSession("engine", "alice", "", "");
+        Assert.Equal($"{sid} 0", await mgr.SendAsync(sid, "one"));
+        Assert.Equal("native-7 0", await mgr.SendAsync(sid, "two"));
+    }
+
+    [Fact]
     public async Task DenyStopsTheToolAndAFailedRunIsRecordedAsAFailedTurn()
     {
         var denied = new SessionManager([Shell("echo", "echo ran")], [new AllowListAuthzInterceptor([("bob", "echo")])]);
