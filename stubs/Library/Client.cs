@@ -66,15 +66,16 @@ public sealed class Client
         {
             var parts = ciphertext.Trim().Split('.');
             var blob = Convert.FromBase64String(parts[2]);
+            if (blob.Length < 28) return Task.FromResult("Error: decrypt failed");
             var plain = new byte[blob.Length - 28];
-            using (var aes = new AesGcm(SHA256.HashData(Encoding.UTF8.GetBytes(key)), 16))
+            using (var aes = Aes(key))
                 aes.Decrypt(blob.AsSpan(0, 12), blob.AsSpan(28), blob.AsSpan(12, 16), plain, Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]));
             var text = Encoding.UTF8.GetString(plain);
             return Task.FromResult(isCombine
                 ? JsonSerializer.Serialize(new Dictionary<string, object> { ["SourceId"] = header.SourceId, ["Kgt"] = header.Kgt, ["BODY"] = text })
                 : text);
         }
-        catch (Exception ex) when (ex is CryptographicException or FormatException or ArgumentException or OverflowException)
+        catch (Exception ex) when (ex is CryptographicException or FormatException or ArgumentException)
         {
             return Task.FromResult("Error: decrypt failed");
         }
@@ -119,13 +120,16 @@ public sealed class Client
 
     private string Hmac(string text) => Convert.ToBase64String(HMACSHA256.HashData(_secret, Encoding.UTF8.GetBytes(text)));
 
+    /// <summary>AES-256-GCM with 16-byte tags, keyed by the SHA-256 of the key text. Blob: nonce(12) | tag(16) | ciphertext.</summary>
+    private static AesGcm Aes(string key) => new(SHA256.HashData(Encoding.UTF8.GetBytes(key)), 16);
+
     private string Seal(string plaintext, string key, long kgt)
     {
         var header = Convert.ToBase64String(Encoding.UTF8.GetBytes(Name)) + "." + kgt;
         var plain = Encoding.UTF8.GetBytes(plaintext);
         var blob = new byte[28 + plain.Length];
         RandomNumberGenerator.Fill(blob.AsSpan(0, 12));
-        using (var aes = new AesGcm(SHA256.HashData(Encoding.UTF8.GetBytes(key)), 16))
+        using (var aes = Aes(key))
             aes.Encrypt(blob.AsSpan(0, 12), plain, blob.AsSpan(28), blob.AsSpan(12, 16), Encoding.UTF8.GetBytes(header));
         return header + "." + Convert.ToBase64String(blob);
     }
