@@ -1,6 +1,6 @@
-// STAND-IN for the DETIMM memory service: POST /capture stores the decrypted event, POST /recall
-// ranks the captured payloads against the query by shared words, POST /tool answers the
-// recall_memory tool. Bodies are sealed as DetimmClient sends them; replies are sealed under the
+// STAND-IN for the DETIMM memory service: POST /capture stores the decrypted event with its
+// callerIdentity and sessionId, POST /recall ranks the payloads captured under the same pair
+// against the query by shared words, POST /tool answers the recall_memory tool from them too. Bodies are sealed as DetimmClient sends them; replies are sealed under the
 // same ASK.
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -13,7 +13,7 @@ namespace ZaldaDor.StubServers;
 
 public static class DetimmStandIn
 {
-    private sealed record Memory(string Id, string Text, string AuthorIdentity, string Ts);
+    private sealed record Memory(string Id, string Text, string AuthorIdentity, string SessionId, string Ts);
 
     public static void Map(WebApplication app, Client detimm)
     {
@@ -24,7 +24,8 @@ public static class DetimmStandIn
             if (await OpenAsync(req) is not { } opened) return Results.Unauthorized();
             var ev = JsonDocument.Parse(opened.Plain).RootElement;
             memories.Enqueue(new Memory(Guid.NewGuid().ToString("N"), ev.GetProperty("payload").GetString() ?? "",
-                ev.GetProperty("callerIdentity").GetString() ?? opened.Sender, ev.GetProperty("ts").GetString() ?? ""));
+                ev.GetProperty("callerIdentity").GetString() ?? opened.Sender, ev.GetProperty("sessionId").GetString() ?? "",
+                ev.GetProperty("ts").GetString() ?? ""));
             return Results.Accepted();
         });
 
@@ -33,7 +34,7 @@ public static class DetimmStandIn
             if (await OpenAsync(req) is not { } opened) return Results.Unauthorized();
             var q = JsonDocument.Parse(opened.Plain).RootElement;
             var topK = q.TryGetProperty("topK", out var k) ? k.GetInt32() : 5;
-            var found = Rank(q.GetProperty("query").GetString() ?? "", topK)
+            var found = Rank(q, q.GetProperty("query").GetString() ?? "", topK)
                 .Select(r => new { id = r.Memory.Id, text = r.Memory.Text, score = r.Score, authorIdentity = r.Memory.AuthorIdentity, ts = r.Memory.Ts });
             return await SealAsync(opened, new { memories = found });
         });
@@ -45,7 +46,7 @@ public static class DetimmStandIn
             if (call.GetProperty("toolName").GetString() != "recall_memory")
                 return Results.BadRequest(new { error = "unknown tool" });
             var query = call.GetProperty("toolArgs").TryGetProperty("query", out var qe) ? qe.GetString() ?? "" : "";
-            var found = Rank(query, 5).Select(r => "- " + r.Memory.Text).ToList();
+            var found = Rank(call, query, 5).Select(r => "- " + r.Memory.Text).ToList();
             return await SealAsync(opened, new { result = found.Count == 0 ? "no memories found" : string.Join("\n", found) });
         });
 
@@ -55,12 +56,16 @@ public static class DetimmStandIn
         async Task<IResult> SealAsync((string Plain, string Sender, string Ask) opened, object reply)
             => Results.Text(await detimm.EncryptMessageUsingSharedKeyAsync(opened.Sender, JsonSerializer.Serialize(reply), opened.Ask), "text/plain");
 
-        // Score: the share of the query's words found in the memory. Best first, newest first among equals.
-        IEnumerable<(Memory Memory, double Score)> Rank(string query, int topK)
+        // Only memories of the request's callerIdentity and sessionId. Score: the share of the
+        // query's words found in the memory. Best first, newest first among equals.
+        IEnumerable<(Memory Memory, double Score)> Rank(JsonElement request, string query, int topK)
         {
             var words = Words(query);
             if (words.Count == 0) return [];
+            var caller = request.GetProperty("callerIdentity").GetString();
+            var session = request.GetProperty("sessionId").GetString();
             return memories.Reverse()
+                .Where(m => m.AuthorIdentity == caller && m.SessionId == session)
                 .Select(m => (Memory: m, Score: (double)words.Count(Words(m.Text).Contains) / words.Count))
                 .Where(r => r.Score > 0)
                 .OrderByDescending(r => r.Score)

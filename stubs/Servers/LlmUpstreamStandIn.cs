@@ -122,7 +122,7 @@ public static class LlmUpstreamStandIn
     /// <summary>Server-sent events: an optional "event:" line, then one "data:" line, then a blank line.</summary>
     private static IResult Sse(params (string? Event, object Data)[] events) => Results.Stream(async body =>
     {
-        using var w = new StreamWriter(body);
+        await using var w = new StreamWriter(body, leaveOpen: true);
         foreach (var (name, data) in events)
         {
             if (name is not null) await w.WriteAsync($"event: {name}\n");

@@ -26,11 +26,11 @@ public class DetimmClientTests
 
         RecallResult recall = RecallResult.Empty;
         await TestSupport.EventuallyAsync(async () =>
-            !(recall = await detimm.RecallAsync("alice@zaldador.local", "s", $"{word} hint")).IsEmpty);
+            !(recall = await detimm.RecallAsync("alice@zaldador.local", "bridge@zaldador.local", $"{word} hint")).IsEmpty);
         Assert.Equal(($"my password hint is {word}", "alice@zaldador.local", 1.0),
             (recall.Memories[0].Text, recall.Memories[0].AuthorIdentity, recall.Memories[0].Score));
 
-        var tool = await detimm.ToolAsync("alice@zaldador.local", "s", "recall_memory", JsonSerializer.SerializeToElement(new { query = word }));
+        var tool = await detimm.ToolAsync("alice@zaldador.local", "bridge@zaldador.local", "recall_memory", JsonSerializer.SerializeToElement(new { query = word }));
         Assert.False(tool.IsError);
         Assert.Contains(word, tool.Content);
         var unknown = await detimm.ToolAsync("alice@zaldador.local", "s", "delete_everything", JsonSerializer.SerializeToElement(new { }));

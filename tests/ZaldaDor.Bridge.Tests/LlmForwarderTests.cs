@@ -50,16 +50,21 @@ public class LlmForwarderTests
     }
 
     [Fact]
-    public async Task JsonAndSseAnswersPassThroughAsEncryptedLines()
+    public async Task JsonAndSseAnswersPassThroughAsEncryptedLinesAndSseIsCapturedWhole()
     {
-        var off = new MemoryCaptureOptions();
-        var json = Assert.Single(await ForwardAsync(off, "openai", Request("openai", "plain hello")));
+        var json = Assert.Single(await ForwardAsync(new MemoryCaptureOptions(), "openai", Request("openai", "plain hello")));
         Assert.Equal("You said: plain hello", JsonDocument.Parse(json).RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString());
 
-        var events = await ForwardAsync(off, "anthropic", Request("anthropic", "streamed hello", stream: true));
+        var options = await DetimmClientTests.OptionsAsync(MemoryMode.CaptureOnly);
+        var word = "numbat" + Guid.NewGuid().ToString("N")[..8];
+        var events = await ForwardAsync(options, "anthropic", Request("anthropic", $"streamed {word}", stream: true));
         Assert.Equal(5, events.Count);
         Assert.All(events, e => Assert.Matches("^event: [a-z_]+\ndata: .+\n\n$", e));
-        Assert.Contains("You said: streamed hello", events[1]);
+        Assert.Contains($"You said: streamed {word}", events[1]);
+
+        var detimm = new DetimmClient(DetimmClientTests.Http, options, Bridge);
+        await TestSupport.EventuallyAsync(async () =>
+            (await detimm.RecallAsync(Alice.Name, Bridge.Name, $"message_stop {word}")).Memories.Any(m => m.Text == string.Concat(events)));
     }
 
     [Theory]
@@ -86,7 +91,7 @@ public class LlmForwarderTests
         var word = "wombat" + Guid.NewGuid().ToString("N")[..8];
         await RememberAsync(detimm, $"the {word} is painted crimson", word);
 
-        var final = JsonDocument.Parse(Assert.Single(await ForwardAsync(options, "anthropic", Request("anthropic", $"{word} colour?")))).RootElement;
+        var final = JsonDocument.Parse(Assert.Single(await ForwardAsync(options, "anthropic", Request("anthropic", $"{word} colour?", stream: true)))).RootElement;
         Assert.Equal("end_turn", final.GetProperty("stop_reason").GetString());
         var text = final.GetProperty("content")[0].GetProperty("text").GetString()!;
         Assert.StartsWith("From memory: ", text);

@@ -42,7 +42,8 @@ internal static class AnthropicRequestEditor
     /// Rewrites the request: appends <paramref name="systemAppend"/> to "system" (a string gets a
     /// blank line and the text, a block array gets a text block), adds tools, sets
     /// tool_choice.disable_parallel_tool_use when <paramref name="disableParallelToolUse"/> has a
-    /// value, and appends messages. A null argument leaves its part as it is.
+    /// value, and appends messages. A null argument leaves its part as it is. Adding tools is the
+    /// router's sub-loop, which reads one Messages JSON, so it also drops "stream".
     /// </summary>
     public static string Apply(
         string body,
@@ -64,6 +65,8 @@ internal static class AnthropicRequestEditor
                 {
                     case "system" when !string.IsNullOrEmpty(systemAppend):
                         WriteSystem(w, prop.Value, systemAppend);
+                        break;
+                    case "stream" when toolsToAdd is not null:
                         break;
                     case "tools" when toolsToAdd is not null:
                         WriteArray(w, "tools", prop.Value, toolsToAdd);
