@@ -19,24 +19,10 @@ internal static class AnthropicRequestEditor
     internal sealed record ResponseInspection(bool IsMemoryOnly, JsonElement? AssistantContent, IReadOnlyList<ToolUse> ToolUses);
 
     /// <summary>
-    /// The string content of the last "user" message, or "" when there is none. Content given as
-    /// an array of blocks is not read.
+    /// The string content of the last "user" message, read as for OpenAI chat (the messages array
+    /// has the same shape), or "" when there is none. Content given as an array of blocks is not read.
     /// </summary>
-    public static string ExtractLastUserText(string body)
-    {
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            if (!doc.RootElement.TryGetProperty("messages", out var messages) || messages.ValueKind != JsonValueKind.Array)
-                return string.Empty;
-            var last = messages.EnumerateArray()
-                .LastOrDefault(m => m.TryGetProperty("role", out var r) && r.ValueKind == JsonValueKind.String && r.GetString() == "user");
-            return last.ValueKind == JsonValueKind.Object && last.TryGetProperty("content", out var c) && c.ValueKind == JsonValueKind.String
-                ? c.GetString() ?? string.Empty
-                : string.Empty;
-        }
-        catch (JsonException) { return string.Empty; }
-    }
+    public static string ExtractLastUserText(string body) => LlmForwarder.ExtractOpenAiChatLastUserText(body);
 
     /// <summary>
     /// Rewrites the request: appends <paramref name="systemAppend"/> to "system" (a string gets a

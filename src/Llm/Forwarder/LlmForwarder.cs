@@ -508,7 +508,7 @@ internal sealed class LlmForwarder
     // pass-through fields the curator's agents depend on.
     // ────────────────────────────────────────────────────────────────────────
 
-    private static string ExtractOpenAiChatLastUserText(string body)
+    internal static string ExtractOpenAiChatLastUserText(string body)
     {
         try
         {
