@@ -41,11 +41,14 @@ public sealed class BridgeMvidAuthorization
     private IEnforcer _enforcer;
     private FileSystemWatcher? _watcher;
     private bool _reloadPending;
+    private string? _savedBlob;
+    private readonly SemaphoreSlim _saveGate = new(1, 1);
     private readonly object _gate = new();
 
     private long _auditSeq;
     private string _auditPrevHashHex = string.Empty;
     private readonly object _auditGate = new();
+    private readonly SemaphoreSlim _auditWriteGate = new(1, 1);
 
     private readonly ConcurrentDictionary<string, RuleMeta> _meta = new();
 
@@ -81,11 +84,11 @@ public sealed class BridgeMvidAuthorization
         catch (Exception ex) { _logger?.LogWarning(ex, "BridgeMvidAuthorization: could not read {path} — keeping permissive default.", _filePath); return; }
 
         string? json = await TryUnsealAsync(blob).ConfigureAwait(false);
-        if (json is null) { _logger?.LogWarning("BridgeMvidAuthorization: could not unseal {path} — keeping permissive default.", _filePath); return; }
+        if (json is null) { ReplaceRulesFromFile(new AllowlistFile()); _logger?.LogWarning("BridgeMvidAuthorization: could not unseal {path} — denying every request until it is mended.", _filePath); return; }
 
         AllowlistFile? file;
         try { file = JsonSerializer.Deserialize<AllowlistFile>(json, JsonOpts); }
-        catch (Exception ex) { _logger?.LogWarning(ex, "BridgeMvidAuthorization: malformed file content — keeping permissive default."); return; }
+        catch (Exception ex) { ReplaceRulesFromFile(new AllowlistFile()); _logger?.LogWarning(ex, "BridgeMvidAuthorization: malformed file content — denying every request until it is mended."); return; }
         if (file is null) return;
 
         if (file.Rules is null || file.Rules.Count == 0)
@@ -102,16 +105,22 @@ public sealed class BridgeMvidAuthorization
 
     public async Task SaveAsync(CancellationToken ct = default)
     {
-        AllowlistFile snapshot = SnapshotForSave();
-        string json = JsonSerializer.Serialize(snapshot, JsonOpts);
+        await _saveGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            AllowlistFile snapshot = SnapshotForSave();
+            string json = JsonSerializer.Serialize(snapshot, JsonOpts);
 
-        string sealed_ = await SealAsync(json).ConfigureAwait(false);
-        if (string.IsNullOrEmpty(sealed_))
-            throw new InvalidOperationException("Allowlist could not be sealed (the agent's SKEY returned no ciphertext). The existing allowlist on disk has been left unchanged.");
+            string sealed_ = await SealAsync(json).ConfigureAwait(false);
+            if (string.IsNullOrEmpty(sealed_))
+                throw new InvalidOperationException("Allowlist could not be sealed (the agent's SKEY returned no ciphertext). The existing allowlist on disk has been left unchanged.");
 
-        string tmp = _filePath + ".tmp";
-        await File.WriteAllTextAsync(tmp, sealed_, ct).ConfigureAwait(false);
-        File.Move(tmp, _filePath, overwrite: true);
+            string tmp = _filePath + ".tmp";
+            await File.WriteAllTextAsync(tmp, sealed_, ct).ConfigureAwait(false);
+            _savedBlob = sealed_;
+            File.Move(tmp, _filePath, overwrite: true);
+        }
+        finally { _saveGate.Release(); }
 
         await AppendAuditAsync(new AuditRecord("save", null, null, null, null, null, false, 0, default, 0, "", ""), ct).ConfigureAwait(false);
     }
@@ -153,28 +162,33 @@ public sealed class BridgeMvidAuthorization
 
     private async Task AppendAuditAsync(AuditRecord template, CancellationToken ct)
     {
-        if (_auditSeq == 0) await InitialiseAuditChainAsync(ct).ConfigureAwait(false);
-
-        AuditRecord record;
-        lock (_auditGate)
+        await _auditWriteGate.WaitAsync(ct).ConfigureAwait(false);
+        try
         {
-            _auditSeq++;
-            record = template with
+            if (_auditSeq == 0) await InitialiseAuditChainAsync(ct).ConfigureAwait(false);
+
+            AuditRecord record;
+            lock (_auditGate)
             {
-                Seq = _auditSeq,
-                At = DateTimeOffset.UtcNow,
-                Pid = Environment.ProcessId,
-                AgentName = _agent.Name,
-                PrevHash = _auditPrevHashHex
-            };
+                _auditSeq++;
+                record = template with
+                {
+                    Seq = _auditSeq,
+                    At = DateTimeOffset.UtcNow,
+                    Pid = Environment.ProcessId,
+                    AgentName = _agent.Name,
+                    PrevHash = _auditPrevHashHex
+                };
+            }
+
+            string json = JsonSerializer.Serialize(record, JsonOpts);
+            string sealed_ = await SealAuditAsync(json).ConfigureAwait(false);
+
+            await File.AppendAllTextAsync(_auditFilePath, sealed_ + Environment.NewLine, ct).ConfigureAwait(false);
+
+            lock (_auditGate) { _auditPrevHashHex = ComputeHashHex(sealed_); }
         }
-
-        string json = JsonSerializer.Serialize(record, JsonOpts);
-        string sealed_ = await SealAuditAsync(json).ConfigureAwait(false);
-
-        await File.AppendAllTextAsync(_auditFilePath, sealed_ + Environment.NewLine, ct).ConfigureAwait(false);
-
-        lock (_auditGate) { _auditPrevHashHex = ComputeHashHex(sealed_); }
+        finally { _auditWriteGate.Release(); }
     }
 
     private async Task InitialiseAuditChainAsync(CancellationToken ct)
@@ -297,6 +311,8 @@ public sealed class BridgeMvidAuthorization
             try
             {
                 lock (_gate) { _reloadPending = false; }
+                // Our own save: the file holds what is already in force, and staged rules stay.
+                if (File.Exists(_filePath) && await File.ReadAllTextAsync(_filePath).ConfigureAwait(false) == _savedBlob) return;
                 await LoadAsync().ConfigureAwait(false);
                 int n;
                 lock (_gate) { n = _meta.Count; }

@@ -33,7 +33,7 @@ public class BridgeMvidAuthorizationTests
 
         var stranger = new BridgeMvidAuthorization(new Client("someone-else@zaldador.local"), path);
         await stranger.LoadAsync();
-        Assert.True(stranger.Authorize("other", "app-y", "bob@good.org").Allowed);
+        Assert.False(stranger.Authorize("other", "app-y", "bob@good.org").Allowed);
     }
 
     [Fact]
@@ -59,6 +59,17 @@ public class BridgeMvidAuthorizationTests
     }
 
     [Fact]
+    public async Task ConcurrentRuleChangesKeepOneAuditChain()
+    {
+        var authz = new BridgeMvidAuthorization(Agent, Path.Combine(TestSupport.TempDir(), "allow.he"));
+        await Task.WhenAll(Enumerable.Range(0, 20).Select(i => authz.AddRuleAsync($"m{i}", "a", "e", autoSave: false)));
+
+        var (entries, integrity) = await authz.ReadAuditLogAsync();
+        Assert.True(integrity.IsValid, integrity.Reason);
+        Assert.Equal(20, entries.Count);
+    }
+
+    [Fact]
     public async Task WatcherReloadsRulesSavedByAnotherWriter()
     {
         var path = Path.Combine(TestSupport.TempDir(), "allow.he");
@@ -72,6 +83,11 @@ public class BridgeMvidAuthorizationTests
 
         Assert.Equal(1, await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.False(watched.Authorize("other", "a", "e").Allowed);
+
+        await watched.AddRuleAsync("saved", "*", "*");
+        await watched.AddRuleAsync("staged", "*", "*", autoSave: false);
+        await Task.Delay(1000);
+        Assert.True(watched.Authorize("staged", "a", "e").Allowed);
         watched.StopFileWatcher();
     }
 }
