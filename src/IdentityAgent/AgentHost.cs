@@ -82,19 +82,22 @@ public sealed class AgentHost {
     } catch { return Results.Json(new { error = "decrypt threw" }, statusCode: 401); }
     string reply;
     try {
-      var root = JsonDocument.Parse(plain).RootElement;
+      using var doc = JsonDocument.Parse(plain);
+      var root = doc.RootElement;
       var action = root.TryGetProperty("action", out var a) ? a.GetString() : "";
       switch (action) {
         case "invoke": {
           var tool = root.TryGetProperty("tool", out var t) ? t.GetString()! : "";
           var msg = root.TryGetProperty("message", out var m) ? m.GetString()! : "";
           var sid = root.TryGetProperty("sessionId", out var s) && !string.IsNullOrEmpty(s.GetString()) ? s.GetString()! : _mgr.CreateSession(tool, body.Sender, "", "");
+          if (_mgr.OwnerOf(sid) != body.Sender) throw new UnauthorizedAccessException("session belongs to another sender");
           var replyText = await _mgr.SendAsync(sid, msg).ConfigureAwait(false);
           reply = JsonSerializer.Serialize(new { sessionId = sid, reply = replyText });
           break;
         }
         case "reconnect": {
           var sid = root.TryGetProperty("sessionId", out var s) ? s.GetString()! : "";
+          if (_mgr.OwnerOf(sid) != body.Sender) throw new UnauthorizedAccessException("session belongs to another sender");
           var hist = _mgr.Reconnect(sid);
           reply = JsonSerializer.Serialize(new { history = hist.Select(x => new { role = x.Role, content = x.Content }) });
           break;
@@ -127,11 +130,14 @@ public sealed class AgentHost {
     var envelope = JsonSerializer.Serialize(new { action = "invoke", tool, message, sessionId });
     var cipher = await _client.EncryptMessageUsingSharedKeyAsync(peerIdentity, envelope, shared.Key!).ConfigureAwait(false);
     var body = JsonSerializer.Serialize(new { sender = _client.Name, cipher });
-    var resp = await _http.PostAsync(peerUrl.TrimEnd('/') + "/api/control", new StringContent(body, Encoding.UTF8, "application/json"), ct).ConfigureAwait(false);
-    if (!resp.IsSuccessStatusCode) return null;
-    var replyCipher = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+    string replyCipher;
+    try {
+      var resp = await _http.PostAsync(peerUrl.TrimEnd('/') + "/api/control", new StringContent(body, Encoding.UTF8, "application/json"), ct).ConfigureAwait(false);
+      if (!resp.IsSuccessStatusCode) return null;
+      replyCipher = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+    } catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !ct.IsCancellationRequested)) { return null; }
     var replyPlain = await _client.DecryptMessageUsingSharedKeyAsync(replyCipher, shared.Key!).ConfigureAwait(false);
-    return string.IsNullOrEmpty(replyPlain) ? null : Unwrap(replyPlain);
+    return string.IsNullOrEmpty(replyPlain) || replyPlain.StartsWith("Error") ? null : Unwrap(replyPlain);
   }
 
   // Decrypted payloads may come wrapped in {"BODY":"..."}. Unwrap to the inner string

@@ -26,9 +26,8 @@ public sealed class RegistryClient
     /// </summary>
     public async Task<string?> DiscoverRegistryIdentityAsync(string registryUrl, CancellationToken ct = default)
     {
-        // The leading slash replaces any path in registryUrl, so only the scheme, host and port
-        // are kept.
-        var url = new Uri(new Uri(registryUrl), "/api/agentinfo").ToString();
+        // Built like the register and query URLs, so a path in registryUrl is kept.
+        var url = registryUrl.TrimEnd('/') + "/api/agentinfo";
         try
         {
             var resp = await _http.GetAsync(url, ct).ConfigureAwait(false);

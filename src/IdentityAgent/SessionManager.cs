@@ -69,6 +69,9 @@ public sealed class SessionManager
         finally { s.Gate.Release(); }
     }
 
+    /// <summary>The identity that opened the session. Throws for an unknown session.</summary>
+    public string OwnerOf(string sessionId) => Get(sessionId).Owner;
+
     /// <summary>The session's turns so far, oldest first. Throws for an unknown session.</summary>
     public IReadOnlyList<Turn> Reconnect(string sessionId)
     {

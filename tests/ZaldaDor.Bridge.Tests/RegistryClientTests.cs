@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using ZaldaDor.AskClientLibrary;
 using ZaldaDor.Bridge.IdentityAgent;
 
@@ -33,5 +34,17 @@ public class RegistryClientTests
         var reg = await client.RegisterAsync(nowhere, "http://127.0.0.1:9/dave", []);
         Assert.Equal((false, 0, null), (reg.Ok, reg.StatusCode, reg.RegistryIdentity));
         Assert.Null(await client.QueryByNameAsync(nowhere, "dave@zaldador.local"));
+    }
+
+    [Fact]
+    public async Task DiscoveryKeepsThePathOfTheRegistryUrl()
+    {
+        var url = $"http://127.0.0.1:{TestSupport.FreePort()}";
+        await using var prefixed = WebApplication.Create();
+        prefixed.Urls.Add(url);
+        prefixed.MapGet("/reg/api/agentinfo", () => new { name = "registry@zaldador.local" });
+        await prefixed.StartAsync();
+
+        Assert.Equal("registry@zaldador.local", await new RegistryClient(new Client("dave@zaldador.local")).DiscoverRegistryIdentityAsync(url + "/reg/"));
     }
 }

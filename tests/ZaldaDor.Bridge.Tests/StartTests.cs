@@ -45,6 +45,10 @@ public class StartTests
         Assert.Equal("hello bob", reply.GetProperty("reply").GetString());
         var sid = reply.GetProperty("sessionId").GetString();
 
+        var mallory = new Client("mallory@zaldador.local");
+        Assert.True((await ControlAsync(mallory, new { action = "reconnect", sessionId = sid })).TryGetProperty("error", out _));
+        Assert.True((await ControlAsync(mallory, new { action = "invoke", tool = "echo", message = "injected", sessionId = sid })).TryGetProperty("error", out _));
+
         var history = await ControlAsync(Alice, new { action = "reconnect", sessionId = sid });
         Assert.Equal([("user", "hello bob"), ("assistant", "hello bob")],
             history.GetProperty("history").EnumerateArray().Select(t => (t.GetProperty("role").GetString(), t.GetProperty("content").GetString())));
@@ -71,6 +75,10 @@ public class StartTests
         var reply = JsonDocument.Parse((await alice.SendToPeerAsync(await TestSupport.StubsAsync(), "bob@zaldador.local", "echo", "hi from alice"))!).RootElement;
         Assert.Equal("hi from alice", reply.GetProperty("reply").GetString());
         Assert.Null(await alice.SendToPeerAsync(await TestSupport.StubsAsync(), "nobody@zaldador.local", "echo", "x"));
+
+        var down = $"erin-{Guid.NewGuid():N}@zaldador.local";
+        Assert.True((await new RegistryClient(new Client(down)).RegisterAsync(await TestSupport.StubsAsync(), $"http://127.0.0.1:{TestSupport.FreePort()}", [])).Ok);
+        Assert.Null(await alice.SendToPeerAsync(await TestSupport.StubsAsync(), down, "echo", "x"));
     }
 
     [Fact]
