@@ -99,9 +99,10 @@ internal sealed class AgentSessionStore
         var observedNow = DateTimeOffset.UtcNow;
         if (observedNow - entry.EffectiveLastSeen > TimeSpan.FromMinutes(1))
         {
-            // Records are immutable, so the touch replaces the stored value. The `entry` returned
-            // below is the value read before the touch.
-            _bySessionCode[sessionCode] = entry with { LastSeenUtc = observedNow };
+            // Records are immutable, so the touch replaces the stored value, unless the row was
+            // removed or replaced meanwhile. The `entry` returned below is the value read before
+            // the touch.
+            _bySessionCode.TryUpdate(sessionCode, entry with { LastSeenUtc = observedNow }, entry);
 
             if (observedNow - _lastActivityPersist > ActivityPersistInterval)
             {
@@ -376,9 +377,9 @@ internal sealed class AgentSessionStore
             // instance doesn't hold yet, so subsequent saves keep it.
             foreach (var (key, meta) in merged)
             {
-                // TryAdd never overwrites a row already in memory. Tombstoned codes were already
-                // dropped from merged, so they are not re-adopted.
-                _bySessionCode.TryAdd(key, meta);
+                // TryAdd never overwrites a row already in memory. Codes tombstoned while this save
+                // ran are skipped, so a removed row is not re-adopted.
+                if (!_removed.ContainsKey(key)) _bySessionCode.TryAdd(key, meta);
             }
 
             Console.WriteLine($"[AgentSessionStore] persisted {merged.Count} session(s) to {_path}");

@@ -22,8 +22,9 @@ namespace ZaldaDor.Bridge.Llm.Memory
         /// </summary>
         private long _cachedKgt = -1;
         private string _cachedAsk = string.Empty;
+        private string _cachedIdentity = string.Empty;
         /// <summary>
-        /// Guards the window/key pair so a reader never sees one field updated without the other.
+        /// Guards the identity/window/key set so a reader never sees one field updated without the others.
         /// </summary>
         private readonly object _askLock = new object();
 
@@ -140,7 +141,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
                     .ConfigureAwait(false))?.Trim() ?? string.Empty;
                 if (string.IsNullOrEmpty(replyEnvelope)) return RecallResult.Empty;
 
-                var replyPlain = await DecryptFromDetimmAsync(replyEnvelope)
+                var replyPlain = await DecryptFromDetimmAsync(snap.DetimmIdentity, replyEnvelope)
                     .ConfigureAwait(false);
                 if (string.IsNullOrEmpty(replyPlain)) return RecallResult.Empty;
 
@@ -199,7 +200,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
                 var replyEnv = (await resp.Content.ReadAsStringAsync(ct)
                     .ConfigureAwait(false))?.Trim() ?? string.Empty;
                 if (string.IsNullOrEmpty(replyEnv)) return ToolResult.ErrorOf("empty reply");
-                var replyPlain = await DecryptFromDetimmAsync(replyEnv)
+                var replyPlain = await DecryptFromDetimmAsync(snap.DetimmIdentity, replyEnv)
                     .ConfigureAwait(false);
                 if (string.IsNullOrEmpty(replyPlain)) return ToolResult.ErrorOf("decrypt-from-detimm failed");
                 return ParseToolReply(TryPeelBody(replyPlain));
@@ -229,10 +230,10 @@ namespace ZaldaDor.Bridge.Llm.Memory
             catch { return string.Empty; }
         }
 
-        private async Task<string> DecryptFromDetimmAsync(string ciphertext)
+        private async Task<string> DecryptFromDetimmAsync(string detimmIdentity, string ciphertext)
         {
             long kgt = CurrentKgt();
-            var ask = await GetOrFetchDetimmAskAsync(_options.DetimmIdentity, kgt)
+            var ask = await GetOrFetchDetimmAskAsync(detimmIdentity, kgt)
                 .ConfigureAwait(false);
             if (string.IsNullOrEmpty(ask)) return string.Empty;
             try
@@ -244,13 +245,13 @@ namespace ZaldaDor.Bridge.Llm.Memory
         }
 
         /// <summary>
-        /// Holds a single cached key, valid only for its window. The lock cannot span the await, so
-        /// concurrent misses may each fetch, and the last to finish overwrites the cache.
+        /// Holds a single cached key, valid only for its identity and window. The lock cannot span
+        /// the await, so concurrent misses may each fetch, and the last to finish overwrites the cache.
         /// </summary>
         private async Task<string> GetOrFetchDetimmAskAsync(string detimmIdentity, long kgt)
         {
             lock (_askLock)
-                if (_cachedKgt == kgt && !string.IsNullOrEmpty(_cachedAsk))
+                if (_cachedKgt == kgt && _cachedIdentity == detimmIdentity && !string.IsNullOrEmpty(_cachedAsk))
                     return _cachedAsk;
 
             string ask;
@@ -266,7 +267,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
                 ask.StartsWith("-", StringComparison.Ordinal) ||
                 ask.StartsWith("dGVsbDA=", StringComparison.Ordinal)) return string.Empty;
 
-            lock (_askLock) { _cachedKgt = kgt; _cachedAsk = ask; }
+            lock (_askLock) { _cachedKgt = kgt; _cachedAsk = ask; _cachedIdentity = detimmIdentity; }
             return ask;
         }
 
