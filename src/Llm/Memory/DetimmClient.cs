@@ -24,7 +24,8 @@ namespace ZaldaDor.Bridge.Llm.Memory
         private string _cachedAsk = string.Empty;
         private string _cachedIdentity = string.Empty;
         /// <summary>
-        /// Guards the identity/window/key set so a reader never sees one field updated without the others.
+        /// Guards the identity/window/key set so a reader never sees one field updated without the
+        /// others.
         /// </summary>
         private readonly object _askLock = new object();
 
