@@ -12,7 +12,7 @@ namespace ZaldaDor.Bridge.Llm.Forwarder;
 /// response back inside a <see cref="Results.Stream"/> body, as newline-terminated
 /// encrypted base64 lines that the Bridge relays into the chunked response.
 ///
-/// X1 scope:
+/// Scope:
 /// - Pass-through: the decrypted body is assumed to be the upstream's native
 ///   request shape (Anthropic Messages, OpenAI chat/completions, etc.) — the
 ///   envelope wrapping/unwrapping lives upstream of this forwarder.
@@ -23,7 +23,7 @@ namespace ZaldaDor.Bridge.Llm.Forwarder;
 ///   blank-line-terminated SSE event.
 /// - Non-streaming responses are emitted as a single encrypted chunk.
 ///
-/// X5 (this file, memory extension):
+/// Memory extension:
 /// Every plaintext request and upstream response is captured to the DETIMM
 /// cluster's chat log via <see cref="Memory.DetimmClient.Capture"/>. The capture
 /// is a fire-and-forget trigger; never blocks or fails the user response. When
@@ -58,7 +58,7 @@ internal sealed class LlmForwarder
         string shape,
         CancellationToken ct)
     {
-        // X5: assign a per-request id that ties the REQ and RESP capture rows
+        // Assign a per-request id that ties the REQ and RESP capture rows
         // together for the curator. We capture REQ synchronously BEFORE handing
         // off to the streaming closure so even if the response stream is
         // aborted by the client halfway through we still have the user's prompt
@@ -76,7 +76,7 @@ internal sealed class LlmForwarder
             _detimm.Capture(userEmail, agent.Name, reqId, "REQ", requestBody);
         }
 
-        // X6 mode-dispatch: Mode 3 (RouterRecall) is implemented for Anthropic
+        // Mode dispatch: Mode 3 (RouterRecall) is implemented for Anthropic
         // shape only. For other shapes, a configured-RouterRecall request falls
         // back to Mode 2 (capture + optional autoInject) so operators don't get
         // request failures from a type-mismatched config.
@@ -104,7 +104,7 @@ internal sealed class LlmForwarder
     }
 
     /// <summary>
-    /// X2/X5 path: forward the decrypted body as-is (with optional X5 autoInject
+    /// Pass-through path: forward the decrypted body as-is (with optional autoInject
     /// splice) and stream the upstream response. Modes 0/1/2, and Mode 3 for
     /// non-Anthropic shapes, all end up here.
     /// </summary>
@@ -128,7 +128,7 @@ internal sealed class LlmForwarder
                 HttpResponseMessage? upstreamResp = null;
                 try
                 {
-                    // X5 autoInject splice (Mode 2 + Mode 3 fallback):
+                    // AutoInject splice (Mode 2 + Mode 3 fallback):
                     // recall vector-similar memories from the cluster vault for
                     // this user and agent and append a system block to the
                     // outbound request, shape-appropriately spliced. Fail-soft
@@ -174,7 +174,7 @@ internal sealed class LlmForwarder
                     // block disposes it.
                     await using var upStream = await upstreamResp.Content.ReadAsStreamAsync(ct);
 
-                    // X5: tee the captured response into a buffer that emits to
+                    // Tee the captured response into a buffer that emits to
                     // the encrypted output AND accumulates the plaintext, so we
                     // can submit one RESP-event blob to the cluster after the
                     // stream completes. SSE responses are small relative to
@@ -226,7 +226,7 @@ internal sealed class LlmForwarder
     }
 
     /// <summary>
-    /// X5 autoInject: ask DETIMM for the top-K memories matching the last user
+    /// AutoInject: ask DETIMM for the top-K memories matching the last user
     /// message, render them as a provider-shape-appropriate block, and splice
     /// that block into the outbound request. On any failure (DETIMM down,
     /// SQLite locked, JSON shape we don't recognize), returns the original
@@ -288,7 +288,7 @@ internal sealed class LlmForwarder
     }
 
     /// <summary>
-    /// X6 Mode 3 (RouterRecall): wraps the upstream-call-as-sub-loop. The agent
+    /// Mode 3 (RouterRecall): wraps the upstream-call-as-sub-loop. The agent
     /// sees ONE response per outer invocation regardless of how many recall
     /// turns happened internally.
     ///
@@ -348,7 +348,7 @@ internal sealed class LlmForwarder
                         requestBody,
                         BuildPrimingPlusMemoriesBlock(memSnap.MemoryPrimingPrompt, memoriesBlock),
                         new[] { AnthropicRequestEditor.BuildRecallMemoryTool() },
-                        false,  // X6 keeps parallel=true; memory tools are parallelizable internally too
+                        false,  // keeps parallel=true; memory tools are parallelizable internally too
                         null);
 
                     string? finalResponseJson = null;
@@ -503,7 +503,7 @@ internal sealed class LlmForwarder
     }
 
     // ────────────────────────────────────────────────────────────────────────
-    // X5 splice helpers — operate on opaque JsonElement trees via Utf8JsonWriter
+    // Splice helpers — operate on opaque JsonElement trees via Utf8JsonWriter
     // serialization rather than string mangling so we never corrupt
     // pass-through fields the curator's agents depend on.
     // ────────────────────────────────────────────────────────────────────────
@@ -784,7 +784,7 @@ internal sealed class LlmForwarder
     }
 
     /// <summary>
-    /// X6 system-block composition: priming prompt + recalled memories. The priming
+    /// System-block composition: priming prompt + recalled memories. The priming
     /// prompt is ALWAYS present in the injected system (not "if memories exist, add
     /// memories; if not, skip"). The model has to learn that recall is queryable
     /// regardless of whether the current turn triggered it.
