@@ -36,7 +36,7 @@ public sealed class BridgeMvidAuthorization
     private readonly Client _agent;
     private readonly string _filePath;
     private readonly string _auditFilePath;
-    private readonly Microsoft.Extensions.Logging.ILogger? _logger;
+    private readonly ILogger? _logger;
 
     private IEnforcer _enforcer;
     private FileSystemWatcher? _watcher;
@@ -52,7 +52,7 @@ public sealed class BridgeMvidAuthorization
 
     private readonly ConcurrentDictionary<string, RuleMeta> _meta = new();
 
-    public BridgeMvidAuthorization(Client agent, string? filePath = null, Microsoft.Extensions.Logging.ILogger? logger = null)
+    public BridgeMvidAuthorization(Client agent, string? filePath = null, ILogger? logger = null)
     {
         ArgumentNullException.ThrowIfNull(agent);
         _agent = agent;

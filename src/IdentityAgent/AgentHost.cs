@@ -64,7 +64,7 @@ public sealed class AgentHost {
 
     Console.WriteLine($"[agenthost] {_client.Name} listening on http://{opt.Bind}:{opt.Port}");
     await app.StartAsync(ct).ConfigureAwait(false);
-    try { await Task.Delay(System.Threading.Timeout.Infinite, ct).ConfigureAwait(false); } catch (OperationCanceledException) { /* normal shutdown */ }
+    try { await Task.Delay(Timeout.Infinite, ct).ConfigureAwait(false); } catch (OperationCanceledException) { /* normal shutdown */ }
     await app.StopAsync().ConfigureAwait(false);
   }
 

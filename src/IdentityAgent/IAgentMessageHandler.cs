@@ -105,6 +105,6 @@ public interface IAgentMessageHandler
     /// <summary>
     /// Archive a session by id. Default returns false (not supported).
     /// </summary>
-    System.Threading.Tasks.Task<bool> SessionArchiveAsync(string sessionId, CancellationToken ct = default)
+    Task<bool> SessionArchiveAsync(string sessionId, CancellationToken ct = default)
         => Task.FromResult(false);
 }

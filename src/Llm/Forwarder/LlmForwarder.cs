@@ -25,7 +25,7 @@ namespace ZaldaDor.Bridge.Llm.Forwarder;
 ///
 /// Memory extension:
 /// Every plaintext request and upstream response is captured to the DETIMM
-/// cluster's chat log via <see cref="Memory.DetimmClient.Capture"/>. The capture
+/// cluster's chat log via <see cref="DetimmClient.Capture"/>. The capture
 /// is a fire-and-forget trigger; never blocks or fails the user response. When
 /// upstream returns non-200, the error body is still captured so the failure
 /// shows up in recall.
@@ -37,12 +37,12 @@ internal sealed class LlmForwarder
 {
     private readonly IHttpClientFactory _httpFactory;
     private readonly MemoryCaptureOptions _memOptions;
-    private readonly Memory.DetimmClient _detimm;
+    private readonly DetimmClient _detimm;
 
     public LlmForwarder(
         IHttpClientFactory httpFactory,
         MemoryCaptureOptions memOptions,
-        Memory.DetimmClient detimm)
+        DetimmClient detimm)
     {
         _httpFactory = httpFactory;
         _memOptions  = memOptions;

@@ -15,7 +15,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
     {
         private readonly IHttpClientFactory _httpFactory;
         private readonly MemoryCaptureOptions _options;
-        private readonly ZaldaDor.AskClientLibrary.Client _agent;
+        private readonly Client _agent;
         /// <summary>
         /// -1 never equals a window value computed after 1970, so the first lookup always fetches a
         /// key.
@@ -32,7 +32,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
         public DetimmClient(
             IHttpClientFactory httpFactory,
             MemoryCaptureOptions options,
-            ZaldaDor.AskClientLibrary.Client agent)
+            Client agent)
         {
             _httpFactory = httpFactory;
             _options = options;
@@ -62,7 +62,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
             {
                 try
                 {
-                    var innerJson = System.Text.Json.JsonSerializer.Serialize(new
+                    var innerJson = JsonSerializer.Serialize(new
                     {
                         v = 1,
                         callerIdentity,
@@ -102,7 +102,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
             string query,
             int? topK = null,
             TimeSpan? timeout = null,
-            System.Threading.CancellationToken ct = default)
+            CancellationToken ct = default)
         {
             var snap = _options.CurrentSnapshot();
             if (!snap.Enabled) return RecallResult.Empty;
@@ -112,7 +112,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
 
             try
             {
-                var inner = new System.Collections.Generic.Dictionary<string, object?>
+                var inner = new Dictionary<string, object?>
                 {
                     ["v"] = 1,
                     ["callerIdentity"] = callerIdentity,
@@ -123,7 +123,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
                 };
                 // topK is left out of the request when it is null, zero or negative.
                 if (topK.HasValue && topK.Value > 0) inner["topK"] = topK.Value;
-                var innerJson = System.Text.Json.JsonSerializer.Serialize(inner);
+                var innerJson = JsonSerializer.Serialize(inner);
 
                 var cipher = await EncryptToDetimmAsync(snap.DetimmIdentity, innerJson)
                     .ConfigureAwait(false);
@@ -163,7 +163,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
             string toolName,
             JsonElement toolArgs,
             TimeSpan? timeout = null,
-            System.Threading.CancellationToken ct = default)
+            CancellationToken ct = default)
         {
             var snap = _options.CurrentSnapshot();
             if (!snap.Enabled) return ToolResult.ErrorOf("memory disabled");
@@ -173,7 +173,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
 
             try
             {
-                var innerJson = System.Text.Json.JsonSerializer.Serialize(
+                var innerJson = JsonSerializer.Serialize(
                     new
                     {
                         v = 1,
@@ -313,7 +313,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
             // Entries with no text are skipped. A missing id becomes empty, and a non-numeric
             // score becomes null. If parsing throws partway, the entries already added are still
             // returned.
-            var list = new System.Collections.Generic.List<RecallMemory>();
+            var list = new List<RecallMemory>();
             try
             {
                 using var doc = JsonDocument.Parse(json);
