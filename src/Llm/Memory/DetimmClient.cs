@@ -278,8 +278,7 @@ namespace ZaldaDor.Bridge.Llm.Memory
         /// </summary>
         private static long CurrentKgt()
         {
-            var unix = (long)(DateTime.UtcNow -
-                new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMinutes;
+            var unix = (long)(DateTime.UtcNow - DateTime.UnixEpoch).TotalMinutes;
             return unix - (unix % 15);
         }
 
