@@ -106,8 +106,7 @@ public static class MimeNotice
         // written as an empty header.
         if (string.IsNullOrEmpty(value)) return;
         // Strip CR/LF from values to stop header injection.
-        var clean = Clean(value);
-        sb.Append(Clean(name)).Append(": ").Append(clean).Append("\r\n");
+        sb.Append(Clean(name)).Append(": ").Append(Clean(value)).Append("\r\n");
     }
 
     /// <summary>
