@@ -375,11 +375,11 @@ internal sealed class AgentSessionStore
 
             // Adopt locally whatever the merge added from disk but this
             // instance doesn't hold yet, so subsequent saves keep it.
-            foreach (var (key, meta) in merged)
+            foreach (var (key, entry) in merged)
             {
                 // TryAdd never overwrites a row already in memory. Codes tombstoned while this save
                 // ran are skipped, so a removed row is not re-adopted.
-                if (!_removed.ContainsKey(key)) _bySessionCode.TryAdd(key, meta);
+                if (!_removed.ContainsKey(key)) _bySessionCode.TryAdd(key, entry);
             }
 
             Console.WriteLine($"[AgentSessionStore] persisted {merged.Count} session(s) to {_path}");
