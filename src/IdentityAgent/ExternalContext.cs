@@ -1,1 +1,0 @@
-namespace ZaldaDor.Bridge.IdentityAgent;
