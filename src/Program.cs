@@ -118,7 +118,7 @@ namespace ZaldaDor.Bridge
                 if (string.IsNullOrEmpty(dec) || dec.StartsWith("Error")) return Results.Json(new { error = "decrypt failed" }, statusCode: 401);
                 var body = AgentHost.Unwrap(dec);
                 string? model;
-                try { model = JsonDocument.Parse(body).RootElement.GetProperty("model").GetString(); }
+                try { using var doc = JsonDocument.Parse(body); model = doc.RootElement.GetProperty("model").GetString(); }
                 catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException) { model = null; }
                 if (string.IsNullOrEmpty(model)) return Results.BadRequest(new { error = "model required" });
                 var upstream = router.Resolve(model, w.Shape);
